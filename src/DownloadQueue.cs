@@ -368,6 +368,79 @@ namespace CalreVo
             return checkLinks(urls, new bool[urls.Length]);
         }
 
+        /// <summary>
+        /// Fragt velsaria.com per checkfiles_v1 nach allen Links, deren fertig-Wert nicht gesetzt ist.
+        /// Schlüssel ist der Link, wie er übergeben wurde; Werte wie bei pruefeLink, Status: unter 0 keine
+        /// Infos, 0 nicht vorhanden, 1 nur mit Account, 2 frei. Ein Link, der kein velsaria.com-Link
+        /// /files/ID/NAME ist, bekommt keinen Eintrag.
+        /// </summary>
+        public static System.Collections.Hashtable checkLinks(string[] urls, bool[] fertig)
+        {
+            Hashtable ergebnis = new Hashtable();
+            Hashtable zuPruefen = new Hashtable();
+            List<string> dateinummern = new List<string>();
+            System.Text.RegularExpressions.Regex muster = new System.Text.RegularExpressions.Regex(@"^/files/(?<nummer>\d+)/(?<name>[^/]+)$");
+
+            for (int x = 0; x < urls.Length; x++)
+            {
+                string url = urls[x].Trim();
+                Uri adresse;
+                if (!Uri.TryCreate(url, UriKind.Absolute, out adresse)) continue;
+                string host = adresse.Host.ToLower();
+                if (host != "velsaria.com" && !host.EndsWith(".velsaria.com")) continue;
+                System.Text.RegularExpressions.Match m = muster.Match(adresse.AbsolutePath);
+                if (!m.Success) continue;
+
+                string nummer = m.Groups["nummer"].Value;
+                if (fertig[x])
+                {
+                    ergebnis[url] = new string[] { "-1", "", m.Groups["name"].Value, nummer };
+                }
+                else
+                {
+                    zuPruefen[url] = nummer;
+                    if (!dateinummern.Contains(nummer)) dateinummern.Add(nummer);
+                }
+            }
+
+            if (dateinummern.Count == 0) return ergebnis;
+
+            Hashtable antworten = new Hashtable();
+            try
+            {
+                System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://velsaria.com/cgi-bin/rsapi.cgi?sub=checkfiles_v1&files=" + string.Join(",", dateinummern.ToArray()));
+                request.UserAgent = "VELSARIA MANAGER " + Form1.Programmversion;
+                request = Form1.AddProxyInfoToRequest(request);
+                request.Timeout = 30000;
+                using (StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream()))
+                {
+                    // eine Zeile pro Datei: id,name,status,servernummer
+                    string zeile;
+                    while ((zeile = reader.ReadLine()) != null)
+                    {
+                        string[] teile = zeile.Trim().Split(',');
+                        if (teile.Length >= 4) antworten[teile[0]] = teile;
+                    }
+                }
+            }
+            catch (System.Net.WebException)
+            {
+                Form1.setNetzwerkFehler(true);
+                return ergebnis;
+            }
+
+            foreach (DictionaryEntry eintrag in zuPruefen)
+            {
+                string[] teile = (string[])antworten[eintrag.Value];
+                if (teile == null) continue;
+                string direktUrl = "";
+                if (Form1.getIntValue(teile[2]) > 0)
+                    direktUrl = "http://rs" + teile[3] + ".velsaria.com/files/" + teile[0] + "/" + teile[1];
+                ergebnis[eintrag.Key] = new string[] { teile[2], direktUrl, teile[1], teile[0] };
+            }
+            return ergebnis;
+        }
+
         public static String checkDownloadLink(string url)
         {
             Uri target = new Uri(url);
