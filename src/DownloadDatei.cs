@@ -167,8 +167,8 @@ namespace CalreVo
                     // lies before the range end.
                     if (this.empfangeneBytes > 0 && nextbyte < this.HTTPRangeEnde)
                     {
-                        int laenge = (int)(this.HTTPRangeEnde - nextbyte);
-                        request.AddRange(nextbyte, laenge);
+                        // AddRange takes the last byte's position, which HTTPRangeEnde holds.
+                        request.AddRange(nextbyte, (int)this.HTTPRangeEnde);
                     }
 
                 }
@@ -191,6 +191,10 @@ namespace CalreVo
                 rs.request = request;
                 if (this.Free)
                     rs.login = login;
+
+                // Start the asynchronous call for the response; the timer aborts it after DefaultTimeout.
+                IAsyncResult r = (IAsyncResult)request.BeginGetResponse(new AsyncCallback(RespCallback), rs);
+                ThreadPool.RegisterWaitForSingleObject(r.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), request, DefaultTimeout, true);
 
                 // wait until the pipe is being filled
                 try
@@ -224,6 +228,97 @@ namespace CalreVo
                     request.Abort();
                 }
             }
+        }
+
+        /// <summary>
+        /// A text answer is read as HTML; anything else is written to pfad, appended when bytes are on disk.
+        /// </summary>
+        private void RespCallback(IAsyncResult asynchronousResult)
+        {
+            RequestState rs = (RequestState)asynchronousResult.AsyncState;
+            try
+            {
+                rs.response = (HttpWebResponse)rs.request.EndGetResponse(asynchronousResult);
+                rs.streamResponse = rs.response.GetResponseStream();
+                if (rs.response.ContentType.StartsWith("text", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    rs.responseIsHTML = true;
+                    this.status = StatusCode.istHTML;
+                }
+                else
+                {
+                    try
+                    {
+                        rs.fileStream = new FileStream(this.pfad, this.empfangeneBytes > 0 ? FileMode.Append : FileMode.Create);
+                    }
+                    catch
+                    {
+                        this.status = StatusCode.FileError;
+                        beenden(rs);
+                        return;
+                    }
+                }
+                rs.streamResponse.BeginRead(rs.BufferRead, 0, rs.BufferRead.Length, new AsyncCallback(ReadCallBack), rs);
+            }
+            catch
+            {
+                meldeNetzwerkFehler();
+                beenden(rs);
+            }
+        }
+
+        private void ReadCallBack(IAsyncResult asyncResult)
+        {
+            RequestState rs = (RequestState)asyncResult.AsyncState;
+            int read;
+            try
+            {
+                read = rs.streamResponse.EndRead(asyncResult);
+            }
+            catch
+            {
+                meldeNetzwerkFehler();
+                beenden(rs);
+                return;
+            }
+            if (read > 0)
+            {
+                try
+                {
+                    if (rs.responseIsHTML)
+                        rs.requestData.Append(Encoding.ASCII.GetString(rs.BufferRead, 0, read));
+                    else
+                        rs.fileStream.Write(rs.BufferRead, 0, read);
+                    this.empfangeneBytes += read;
+                    rs.streamResponse.BeginRead(rs.BufferRead, 0, rs.BufferRead.Length, new AsyncCallback(ReadCallBack), rs);
+                    return;
+                }
+                catch
+                {
+                    this.status = StatusCode.FileError;
+                }
+            }
+            beenden(rs);
+        }
+
+        private void meldeNetzwerkFehler()
+        {
+            this.status = StatusCode.NetzwerkFehler;
+            this.Netzwerkfehler = true;
+        }
+
+        /// <summary>
+        /// Closes the file and the response and releases holeDatei.
+        /// </summary>
+        private void beenden(RequestState rs)
+        {
+            try
+            {
+                if (rs.fileStream != null) rs.fileStream.Close();
+                if (rs.streamResponse != null) rs.streamResponse.Close();
+            }
+            catch { }
+            this.allDone.Set();
         }
 
         public StatusCode Status

@@ -327,8 +327,10 @@ namespace CalreVo
         private void Form1_Load(object sender, EventArgs e)
         {
             string ordner = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CalreVo");
-            anwendungsdaten.leseZustandInXMLDatei(Path.Combine(ordner, "einstellungen.xml"));
+            // erst der Account: fehlt seine Datei, setzt das Lesen die Voreinstellungen, die die
+            // Einstellungsdatei danach überschreibt
             anwendungsdaten.leseAccountInXMLDatei(Path.Combine(ordner, "account.xml"));
+            anwendungsdaten.leseZustandInXMLDatei(Path.Combine(ordner, "einstellungen.xml"));
             fehlenUserDaten = anwendungsdaten.getLoginDaten().Count == 0;
 
             downloadQueue = new DownloadQueue(Path.Combine(ordner, "downloadqueue.xml"), this);
