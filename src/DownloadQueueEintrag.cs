@@ -235,7 +235,7 @@ namespace CalreVo
                         long remainSize  = this.getDateigroesse() - localfilesize;
 	                    if (remainSize > localfilesize && remainSize > 0)
                         {
-                            myReq.AddRange((int)localfilesize, (int)remainSize);
+                            myReq.AddRange((int)localfilesize, (int)(this.getDateigroesse() - 1));
 	                    }
                         else
                         {
