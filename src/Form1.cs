@@ -22,8 +22,8 @@ namespace CalreVo
         public bool fehlenUserDaten = true;
 
         private Anwendungsdaten anwendungsdaten = Anwendungsdaten.Instance;
-        private DownloadQueue downloadQueue;
-        private UploadQueue uploadQueue;
+        internal DownloadQueue downloadQueue;
+        internal UploadQueue uploadQueue;
 
         public delegate void uebernehmeStartParameterDelegate(string[] parameter);
 
