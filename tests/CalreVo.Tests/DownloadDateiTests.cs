@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace CalreVo.Tests
+{
+    /// <summary>
+    /// DownloadDatei.holeDatei holt eine URL in eine Datei und setzt bei den Bytes auf der Platte fort.
+    /// </summary>
+    public class DownloadDateiTests
+    {
+        [Fact]
+        public void HoltDieDateiUndSetztEineTeildateiFort()
+        {
+            byte[] inhalt = Umgebung.zufallsBytes(100000);
+            string link = Umgebung.legeDateiAn("einzeln.bin", inhalt, true).Replace("://", "://rs1.");
+            string speicherort = Umgebung.richteProgrammEin(null, null);
+
+            string ganz = Path.Combine(speicherort, "ganz.bin");
+            DownloadDatei datei = new DownloadDatei(ganz, link, 0, inhalt.Length - 1);
+            datei.holeDatei();
+            Assert.Equal(DownloadDatei.StatusCode.OK, datei.Status);
+            Assert.Equal(inhalt, File.ReadAllBytes(ganz));
+
+            string teil = Path.Combine(speicherort, "teil.bin");
+            File.WriteAllBytes(teil, inhalt.Take(30000).ToArray());
+            new DownloadDatei(teil, link, 0, inhalt.Length - 1).holeDatei();
+            Assert.Equal(inhalt, File.ReadAllBytes(teil));
+        }
+
+        [Fact]
+        public void UnbekannteDateiIstHtml()
+        {
+            string speicherort = Umgebung.richteProgrammEin(null, null);
+            DownloadDatei datei = new DownloadDatei(Path.Combine(speicherort, "nix.bin"), "http://rs1.velsaria.com/files/999999/nix.bin", 0, 0);
+            datei.holeDatei();
+            Assert.Equal(DownloadDatei.StatusCode.istHTML, datei.Status);
+        }
+    }
+}
