@@ -237,12 +237,15 @@ namespace CalreVo
         }
 
         /// <summary>
-        /// Setzt den Netzwerkfehler; bei true beginnt die Netzwerküberwachung
+        /// Setzt den Netzwerkfehler; bei true zeigen die Downloads ihn an und die Netzwerküberwachung beginnt
         /// </summary>
         public static void setNetzwerkFehler(bool wert)
         {
             netzwerkFehler = wert;
-            if (wert) NetzwerkUeberwachung.Instance.starteUeberwachung();
+            if (!wert) return;
+            NetzwerkUeberwachung ueberwachung = NetzwerkUeberwachung.Instance;
+            if (ueberwachung.downloadqueue != null) ueberwachung.downloadqueue.aktualisiereAlleView();
+            ueberwachung.starteUeberwachung();
         }
 
         public static int getIntValue(string text)

@@ -184,7 +184,10 @@ namespace CalreVo
 			// wenn die maximale speed 0 ist warte bis app geschlossen wird oder max upload speed erneut einstellt
 			while (meineQueue.holeMaxSpeed() == 0 && 1 == Status) Thread.Sleep(500);
 			if (1 != Status) return;
-			if (Form1.NetzwerkFehler) return;
+			if (Form1.NetzwerkFehler) {
+				Status = 5;
+				return;
+			}
 
 			sendeWebRequest();
 
@@ -938,6 +941,14 @@ namespace CalreVo
 				finally {
 					myTcpClient.Close();
 				}
+			}
+			catch (IOException)
+			{
+				setzeNetzwerkfehler();
+			}
+			catch (SocketException)
+			{
+				setzeNetzwerkfehler();
 			}
 			catch
 			{
