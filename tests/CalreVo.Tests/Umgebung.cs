@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using VelsariaStub;
@@ -17,7 +18,6 @@ namespace CalreVo.Tests
         public const string Passwort = "geheim";
         public static readonly string Daten = neuerOrdner();
         public static readonly VelsariaServer Server = starteServer();
-        private static int naechsteId = 5000;
 
         private static VelsariaServer starteServer()
         {
@@ -39,14 +39,18 @@ namespace CalreVo.Tests
         /// </summary>
         public static string legeDateiAn(string name, byte[] inhalt, bool frei)
         {
-            string id = Interlocked.Increment(ref naechsteId).ToString();
+            // die nächste Nummer nach allen vergebenen, wie sie die Attrappe auch für Uploads nimmt
+            long hoechste = 0, nummer;
+            string meta = Path.Combine(Daten, ".meta");
+            Directory.CreateDirectory(meta);
+            foreach (string pfad in Directory.GetDirectories(Daten).Concat(Directory.GetFiles(meta)))
+            {
+                if (long.TryParse(Path.GetFileName(pfad), out nummer)) hoechste = Math.Max(hoechste, nummer);
+            }
+            string id = (hoechste + 1).ToString();
             Directory.CreateDirectory(Path.Combine(Daten, id));
             File.WriteAllBytes(Path.Combine(Daten, id, name), inhalt);
-            if (frei)
-            {
-                Directory.CreateDirectory(Path.Combine(Daten, ".meta"));
-                File.WriteAllText(Path.Combine(Daten, ".meta", id), "killcode=\nfree=1\n");
-            }
+            if (frei) File.WriteAllText(Path.Combine(meta, id), "killcode=\nfree=1\n");
             return "http://velsaria.com/files/" + id + "/" + name;
         }
 
