@@ -320,7 +320,13 @@ namespace CalreVo
 
             
 
-            if (meineQueue.getNetzwerkFehler()) return;
+            if (meineQueue.getNetzwerkFehler())
+            {
+                // stopped here; the network watch starts the download again
+                stopDownload((RequestState)asynchronousResult.AsyncState);
+                allDone.Set();
+                return;
+            }
             // State of request is asynchronous.
 
             try
@@ -484,7 +490,13 @@ namespace CalreVo
 
         private void ReadCallBack(IAsyncResult asyncResult)
         {
-            if (meineQueue.getNetzwerkFehler()) return;
+            if (meineQueue.getNetzwerkFehler())
+            {
+                // stopped here; the network watch starts the download again
+                stopDownload((RequestState)asyncResult.AsyncState);
+                allDone.Set();
+                return;
+            }
 
             meineQueue.aktualisiereView(this);
 
