@@ -28,6 +28,40 @@ namespace CalreVo.Tests
         }
 
         [Fact]
+        public void DownloadHaeltBeimNetzwerkfehlerUndSetztDanachFort()
+        {
+            byte[] inhalt = Umgebung.zufallsBytes(300000);
+            string link = Umgebung.legeDateiAn("netz.bin", inhalt, true);
+            string speicherort = Umgebung.richteProgrammEin(null, null);
+            Form1 form = Umgebung.starteProgramm();
+            DownloadQueue queue = form.downloadQueue;
+            queue.ThrottleSpeed = 64;
+            form.uebernehmeStartParameter(new[] { link });
+            DownloadQueueEintrag eintrag = queue[0];
+            Assert.True(Umgebung.warte(() => eintrag.getAktuelleBytes() > 30000));
+
+            // wie ein anderer Transfer, der den Fehler meldet; ohne die Überwachung und ihre Meldung
+            Form1.NetzwerkFehler = true;
+            try
+            {
+                Assert.True(eintrag.allDone.WaitOne(10000));
+                Assert.False(eintrag.getAktiv());
+                Assert.Equal("NETWORK FAILURE", eintrag.getStatus());
+            }
+            finally
+            {
+                Form1.NetzwerkFehler = false;
+            }
+
+            // wie die Überwachung, wenn velsaria.com wieder antwortet
+            queue.ThrottleSpeed = -1;
+            Assert.True(Umgebung.warte(() => { queue.starteDownload(); return eintrag.getAktiv() || eintrag.getFertig(); }));
+            Assert.True(Umgebung.warte(() => eintrag.getStatus() == "DONE"));
+            Assert.Equal(inhalt, File.ReadAllBytes(Path.Combine(speicherort, "netz.bin")));
+            form.Close();
+        }
+
+        [Fact]
         public void UploadsMitNetzwerkfehlerGehenWeiter()
         {
             string pfad = Path.Combine(Umgebung.neuerOrdner(), "weiter.bin");
