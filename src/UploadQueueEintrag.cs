@@ -782,6 +782,8 @@ namespace CalreVo
 								MD5Error = true;
 								Gesendetbytes = vorherGesendeteBytes;
 								Errormessage = "ERROR: MD5 HASH is wrong";
+								// berechneMD5 went through getFertig, which set DONE; the chunk is sent again
+								Status = 1;
 								return retVal;
 							}
 						}

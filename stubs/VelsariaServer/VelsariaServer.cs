@@ -554,7 +554,8 @@ namespace VelsariaStub
         {
             string head = "HTTP/1.1 " + status + " " + reason + "\r\nContent-Type: " + type + "\r\nContent-Length: " + length + "\r\n";
             foreach (string line in extra) head += line + "\r\n";
-            byte[] bytes = Encoding.UTF8.GetBytes(head + "Connection: close\r\n\r\n");
+            // Requests come through the client's proxy setting, where HttpWebRequest reads Proxy-Connection.
+            byte[] bytes = Encoding.UTF8.GetBytes(head + "Connection: close\r\nProxy-Connection: close\r\n\r\n");
             s.Write(bytes, 0, bytes.Length);
         }
 

@@ -120,8 +120,8 @@ namespace CalreVo.Tests
             Form1 form = Umgebung.starteProgramm();
             form.uebernehmeStartParameter(new[] { link });
 
-            Assert.True(Umgebung.warte(() => form.downloadQueue[0].getStatus() == "ACCOUNT NOT FOUND"));
-            Assert.Equal("ACCOUNT NOT FOUND", Anwendungsdaten.Instance.getLoginDaten("niemand")["statustext"]);
+            Assert.True(Umgebung.warte(() => form.downloadQueue[0].getStatus() == "ACCOUNT NOT FOUND"
+                && "ACCOUNT NOT FOUND".Equals(Anwendungsdaten.Instance.getLoginDaten("niemand")["statustext"])));
             form.Close();
         }
 

@@ -61,6 +61,27 @@ namespace CalreVo.Tests
         }
 
         [Fact]
+        public void FalschePruefsummeSchneidetAbUndSendetDenChunkNeu()
+        {
+            string pfad = legeLokaleDateiAn("md5.bin", 1624000);
+            Umgebung.richteProgrammEin(null, null);
+            Form1 form = Umgebung.starteProgramm();
+            form.uploadQueue.ThrottleSpeed = 512;
+            UploadQueueEintrag eintrag = form.uploadQueue.addEintrag(pfad);
+            form.uploadQueue.starteUploads();
+            Assert.True(Umgebung.warte(() => eintrag.Fileid > 0));
+
+            // Bytes, die nicht zur Datei gehören, hinter dem ersten Chunk: die Prüfsumme am Ende stimmt nicht
+            using (FileStream server = new FileStream(Path.Combine(Umgebung.Daten, eintrag.Fileid.ToString(), "md5.bin"), FileMode.Append))
+                server.Write(new byte[100], 0, 100);
+
+            Assert.True(eintrag.meinThread.Join(30000));
+            Assert.Equal("DONE", eintrag.StatusText);
+            Assert.Equal(File.ReadAllBytes(pfad), aufDemServer(eintrag));
+            form.Close();
+        }
+
+        [Fact]
         public void MitAktivemAccountPremiumUndFalschesPasswortGibtUploadError()
         {
             string pfad = legeLokaleDateiAn("premium.bin", 3000);
