@@ -18,6 +18,16 @@ namespace CalreVo.Tests
         }
 
         /// <summary>
+        /// Wie "Upload...": die Datei in die Uploadqueue und die Uploads starten.
+        /// </summary>
+        private static UploadQueueEintrag ladeHoch(Form1 form, string pfad)
+        {
+            UploadQueueEintrag eintrag = form.uploadQueue.addEintrag(pfad);
+            form.uploadQueue.starteUploads();
+            return eintrag;
+        }
+
+        /// <summary>
         /// Die Bytes, die die Attrappe zum Downloadlink des Eintrags hält.
         /// </summary>
         private static byte[] aufDemServer(UploadQueueEintrag eintrag)
@@ -31,8 +41,7 @@ namespace CalreVo.Tests
             string pfad = legeLokaleDateiAn("klein.bin", 5000);
             string speicherort = Umgebung.richteProgrammEin(null, null);
             Form1 form = Umgebung.starteProgramm();
-            UploadQueueEintrag eintrag = form.uploadQueue.addEintrag(pfad);
-            form.uploadQueue.starteUploads();
+            UploadQueueEintrag eintrag = ladeHoch(form, pfad);
 
             Assert.True(Umgebung.warte(() => eintrag.StatusText == "DONE"));
             Assert.Equal("Free", eintrag.UploadartText);
@@ -51,8 +60,7 @@ namespace CalreVo.Tests
             string pfad = legeLokaleDateiAn("gross.bin", 2500000);
             Umgebung.richteProgrammEin(null, null);
             Form1 form = Umgebung.starteProgramm();
-            UploadQueueEintrag eintrag = form.uploadQueue.addEintrag(pfad);
-            form.uploadQueue.starteUploads();
+            UploadQueueEintrag eintrag = ladeHoch(form, pfad);
 
             Assert.True(Umgebung.warte(() => eintrag.StatusText == "DONE"));
             Assert.Equal(2500000, eintrag.Gesendetbytes);
@@ -67,8 +75,7 @@ namespace CalreVo.Tests
             Umgebung.richteProgrammEin(null, null);
             Form1 form = Umgebung.starteProgramm();
             form.uploadQueue.ThrottleSpeed = 512;
-            UploadQueueEintrag eintrag = form.uploadQueue.addEintrag(pfad);
-            form.uploadQueue.starteUploads();
+            UploadQueueEintrag eintrag = ladeHoch(form, pfad);
             Assert.True(Umgebung.warte(() => eintrag.Fileid > 0));
 
             // Bytes, die nicht zur Datei gehören, hinter dem ersten Chunk: die Prüfsumme am Ende stimmt nicht
@@ -87,15 +94,13 @@ namespace CalreVo.Tests
             string pfad = legeLokaleDateiAn("premium.bin", 3000);
             Umgebung.richteProgrammEin(Umgebung.Login, Umgebung.Passwort);
             Form1 form = Umgebung.starteProgramm();
-            UploadQueueEintrag eintrag = form.uploadQueue.addEintrag(pfad);
-            form.uploadQueue.starteUploads();
+            UploadQueueEintrag eintrag = ladeHoch(form, pfad);
             Assert.True(Umgebung.warte(() => eintrag.StatusText == "DONE"));
             Assert.Equal("Premium", eintrag.UploadartText);
             Assert.Equal("1", ((string[])DownloadQueue.pruefeLink(eintrag.Downloadlink)[eintrag.Downloadlink])[0]);
 
             Anwendungsdaten.Instance.speicherLoginDaten(Umgebung.Login, "falsch", true);
-            UploadQueueEintrag falsch = form.uploadQueue.addEintrag(pfad);
-            form.uploadQueue.starteUploads();
+            UploadQueueEintrag falsch = ladeHoch(form, pfad);
             Assert.True(Umgebung.warte(() => falsch.StatusText == "UPLOAD ERROR"));
             Assert.Equal(0, falsch.Fileid);
             form.Close();
@@ -108,8 +113,7 @@ namespace CalreVo.Tests
             Umgebung.richteProgrammEin(null, null);
             Form1 form = Umgebung.starteProgramm();
             form.uploadQueue.ThrottleSpeed = 1024;
-            UploadQueueEintrag eintrag = form.uploadQueue.addEintrag(pfad);
-            form.uploadQueue.starteUploads();
+            UploadQueueEintrag eintrag = ladeHoch(form, pfad);
             Assert.True(Umgebung.warte(() => eintrag.Gesendetbytes >= 1024000 && eintrag.Verbindungunterbrochen));
 
             eintrag.setUploadStop();
@@ -136,8 +140,7 @@ namespace CalreVo.Tests
             string pfad = legeLokaleDateiAn("loeschen.bin", 2000);
             Umgebung.richteProgrammEin(null, null);
             Form1 form = Umgebung.starteProgramm();
-            UploadQueueEintrag eintrag = form.uploadQueue.addEintrag(pfad);
-            form.uploadQueue.starteUploads();
+            UploadQueueEintrag eintrag = ladeHoch(form, pfad);
             Assert.True(Umgebung.warte(() => eintrag.StatusText == "DONE"));
 
             eintrag.loescheDateiVomServer();
@@ -153,8 +156,7 @@ namespace CalreVo.Tests
             Umgebung.richteProgrammEin(null, null);
             Form1 form = Umgebung.starteProgramm();
             form.uploadQueue.ThrottleSpeed = 64;
-            UploadQueueEintrag eintrag = form.uploadQueue.addEintrag(pfad);
-            form.uploadQueue.starteUploads();
+            UploadQueueEintrag eintrag = ladeHoch(form, pfad);
             Umgebung.warte(() => false, 3);
             Assert.InRange(eintrag.Gesendetbytes, 64000, 4 * 64000);
 
