@@ -167,8 +167,8 @@ namespace CalreVo
                     // lies before the range end.
                     if (this.empfangeneBytes > 0 && nextbyte < this.HTTPRangeEnde)
                     {
-                        // AddRange takes the last byte's position, which HTTPRangeEnde holds.
-                        request.AddRange(nextbyte, (int)this.HTTPRangeEnde);
+                        // HTTPRangeEnde lies one past the last byte; AddRange takes the last byte's position.
+                        request.AddRange(nextbyte, (int)this.HTTPRangeEnde - 1);
                     }
 
                 }

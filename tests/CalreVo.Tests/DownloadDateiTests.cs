@@ -18,15 +18,19 @@ namespace CalreVo.Tests
             string speicherort = Umgebung.richteProgrammEin(null, null);
 
             string ganz = Path.Combine(speicherort, "ganz.bin");
-            DownloadDatei datei = new DownloadDatei(ganz, link, 0, inhalt.Length - 1);
+            DownloadDatei datei = new DownloadDatei(ganz, link, 0, inhalt.Length);
             datei.holeDatei();
             Assert.Equal(DownloadDatei.StatusCode.OK, datei.Status);
             Assert.Equal(inhalt, File.ReadAllBytes(ganz));
 
-            string teil = Path.Combine(speicherort, "teil.bin");
-            File.WriteAllBytes(teil, inhalt.Take(30000).ToArray());
-            new DownloadDatei(teil, link, 0, inhalt.Length - 1).holeDatei();
-            Assert.Equal(inhalt, File.ReadAllBytes(teil));
+            // fortgesetzt bis vor das Ende des Bereichs: mitten in der Datei und ein Byte vor ihrem Ende
+            foreach (int[] teilUndEnde in new[] { new[] { 30000, 60000 }, new[] { inhalt.Length - 1, inhalt.Length } })
+            {
+                string teil = Path.Combine(speicherort, "teil" + teilUndEnde[0] + ".bin");
+                File.WriteAllBytes(teil, inhalt.Take(teilUndEnde[0]).ToArray());
+                new DownloadDatei(teil, link, 0, teilUndEnde[1]).holeDatei();
+                Assert.Equal(inhalt.Take(teilUndEnde[1]).ToArray(), File.ReadAllBytes(teil));
+            }
         }
 
         [Fact]
