@@ -1,5 +1,5 @@
 // Stand-in for the velsaria.com web service, for running and testing CalreVo here.
-// It answers what the client sends (shared/VELSARIA.md) on real files in a data folder:
+// It answers what the client sends (README, "The velsaria.com stand-in") on real files in a data folder:
 // DATA/ID/NAME holds a file, DATA/.meta/ID its killcode and whether it was a free upload.
 // A file without a .meta entry (put there by hand) counts as uploaded with an account.
 
@@ -25,9 +25,7 @@ namespace VelsariaStub
         private readonly string metaFolder;
         private readonly Dictionary<string, string> accounts;
         private readonly object storeLock = new object();
-        private readonly List<TcpClient> connections = new List<TcpClient>();
         private TcpListener listener;
-        private bool running;
 
         public int Port { get; private set; }
 
@@ -45,19 +43,7 @@ namespace VelsariaStub
             listener = new TcpListener(IPAddress.Loopback, requestedPort);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            running = true;
             new Thread(AcceptLoop) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            lock (connections)
-            {
-                running = false;
-                foreach (TcpClient client in connections) client.Close();
-                connections.Clear();
-            }
-            if (listener != null) listener.Stop();
         }
 
         static void Main(string[] args)
@@ -102,15 +88,6 @@ namespace VelsariaStub
                 {
                     return;   // listener stopped
                 }
-                lock (connections)
-                {
-                    if (!running)
-                    {
-                        client.Close();
-                        return;
-                    }
-                    connections.Add(client);
-                }
                 new Thread(() => Handle(client)) { IsBackground = true }.Start();
             }
         }
@@ -135,7 +112,6 @@ namespace VelsariaStub
             }
             finally
             {
-                lock (connections) connections.Remove(client);
                 client.Close();
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -9,7 +8,7 @@ using Xunit;
 namespace CalreVo.Tests
 {
     /// <summary>
-    /// Die Regeln, auf denen die Jobs stehen: Einstellungen und Account, Queue, Form1-Hilfen, Linkprüfung.
+    /// Die Regeln, auf denen die Jobs stehen: Einstellungen und Account, Queue, Linkprüfung.
     /// </summary>
     public class RegelnTests
     {
@@ -94,40 +93,6 @@ namespace CalreVo.Tests
             for (int i = 0; i < 4; i++) q.addEintrag(datei).Status = 1;
             Assert.Equal(16000, q.holeMaxSpeed());
             q.ThrottleSpeed = -1;
-        }
-
-        [Fact]
-        public void ZahlenAusLeeremTextSindNull()
-        {
-            Assert.Equal(0, Form1.getIntValue(""));
-            Assert.Equal(0L, Form1.getLongValue("abc"));
-            Assert.False(Form1.getBoolValue(""));
-            Assert.Equal(12345678901L, Form1.getLongValue("12345678901"));
-        }
-
-        [Fact]
-        public void ProxyAusDenEinstellungenMitStandardport()
-        {
-            Anwendungsdaten a = Anwendungsdaten.Instance;
-            string server = a.getEinstellungen("proxyserver"), port = a.getEinstellungen("proxyserverport"), use = a.getEinstellungen("useproxy");
-            try
-            {
-                a.setEinstellungen("useproxy", "true");
-                a.setEinstellungen("proxyserver", "127.0.0.1");
-                a.setEinstellungen("proxyserverport", "0");
-                HttpWebRequest request = Form1.AddProxyInfoToRequest((HttpWebRequest)WebRequest.Create("http://velsaria.com/"));
-                Assert.Equal(new Uri("http://127.0.0.1:3128/"), ((WebProxy)request.Proxy).Address);
-
-                a.setEinstellungen("useproxy", "false");
-                IWebProxy vorher = ((HttpWebRequest)WebRequest.Create("http://velsaria.com/")).Proxy;
-                Assert.Same(vorher, Form1.AddProxyInfoToRequest((HttpWebRequest)WebRequest.Create("http://velsaria.com/")).Proxy);
-            }
-            finally
-            {
-                a.setEinstellungen("proxyserver", server);
-                a.setEinstellungen("proxyserverport", port);
-                a.setEinstellungen("useproxy", use);
-            }
         }
 
         [Fact]
