@@ -151,7 +151,12 @@ namespace CalreVo
 
         private void initDownload()
         {
-            if (meineQueue.getNetzwerkFehler()) return;
+            if (meineQueue.getNetzwerkFehler())
+            {
+                // not started; the network watch starts the download again
+                setAktiv(false);
+                return;
+            }
 
             
             Anwendungsdaten meinedaten = Anwendungsdaten.Instance;

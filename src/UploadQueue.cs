@@ -245,7 +245,7 @@ namespace CalreVo
         }
 
         /// <summary>
-        /// Liest Uploadliste aus; aktive Uploads warten wieder und werden fortgesetzt.
+        /// Liest Uploadliste aus; aktive Uploads und solche mit Netzwerkfehler warten wieder und werden fortgesetzt.
         /// </summary>
         public void leseZustandInXMLDatei()
         {
@@ -278,7 +278,7 @@ namespace CalreVo
                 eintrag.Downloadlink = "" + htCollect["Downloadlink"];
                 eintrag.Dellink = "" + htCollect["Dellink"];
                 int status = Form1.getIntValue("" + htCollect["Status"]);
-                eintrag.Status = (status == 1) ? 0 : status;
+                eintrag.Status = (status == 1 || status == 5) ? 0 : status;
 
                 uploadListe.Add(eintrag);
                 OnAddEintrag(eintrag);

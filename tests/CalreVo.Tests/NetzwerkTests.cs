@@ -77,6 +77,12 @@ namespace CalreVo.Tests
             form.uploadQueue.setzeAlleNetzwerkErrorZurueck();
 
             Assert.True(Umgebung.warte(() => eintrag.StatusText == "DONE"));
+
+            // mit NETWORK FAILURE gespeichert, geht er nach dem nächsten Start weiter
+            form.uploadQueue.addEintrag(pfad).Status = 5;
+            form.Close();
+            form = Umgebung.starteProgramm();
+            Assert.True(Umgebung.warte(() => form.uploadQueue[1].StatusText == "DONE"));
             form.Close();
         }
     }
