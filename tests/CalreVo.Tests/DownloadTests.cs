@@ -25,7 +25,8 @@ namespace CalreVo.Tests
 
             Assert.Equal(2, queue.getLength());
             Assert.True(queue[0].meineViewReihe.Selected && queue[1].meineViewReihe.Selected);
-            Assert.True(Umgebung.warte(() => queue[1].getStatus() == "DONE"));
+            // DONE zählt die Bytes schon im Puffer; die Datei ist erst danach ganz geschrieben
+            Assert.True(Umgebung.warte(() => queue[1].getStatus() == "DONE" && Form1.holeDateiGroesse(Path.Combine(speicherort, "konto.bin")) == konto.Length));
             Assert.Equal("DONE", queue[0].getStatus());
             Assert.Equal(frei, File.ReadAllBytes(Path.Combine(speicherort, "frei.bin")));
             Assert.Equal(konto, File.ReadAllBytes(Path.Combine(speicherort, "konto.bin")));
@@ -60,7 +61,7 @@ namespace CalreVo.Tests
             Assert.Equal("PAUSE", eintrag.getStatus());
             eintrag.setUserstop(false);
             Assert.True(eintrag.starteDownloadMitCheck());
-            Assert.True(Umgebung.warte(() => eintrag.getStatus() == "DONE"));
+            Assert.True(Umgebung.warte(() => eintrag.getStatus() == "DONE" && Form1.holeDateiGroesse(pfad) == inhalt.Length));
             Assert.Equal(inhalt, File.ReadAllBytes(pfad));
 
             form.downloadQueue.delEintrag(eintrag);
@@ -83,7 +84,8 @@ namespace CalreVo.Tests
             Anwendungsdaten.Instance.setEinstellungen("zeigemissinglocalfilewarnung", "2");
             Anwendungsdaten.Instance.speicherZustandInXMLDatei();
             form = Umgebung.starteProgramm();
-            Assert.True(Umgebung.warte(() => form.downloadQueue.getLength() == 1 && form.downloadQueue[0].getStatus() == "DONE"));
+            Assert.True(Umgebung.warte(() => form.downloadQueue.getLength() == 1 && form.downloadQueue[0].getStatus() == "DONE"
+                && Form1.holeDateiGroesse(Path.Combine(speicherort, "weg.bin")) == inhalt.Length));
             Assert.Equal(inhalt, File.ReadAllBytes(Path.Combine(speicherort, "weg.bin")));
             form.Close();
 

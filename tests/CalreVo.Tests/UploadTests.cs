@@ -43,13 +43,14 @@ namespace CalreVo.Tests
             Form1 form = Umgebung.starteProgramm();
             UploadQueueEintrag eintrag = ladeHoch(form, pfad);
 
-            Assert.True(Umgebung.warte(() => eintrag.StatusText == "DONE"));
+            // die Reihe zeigt den Stand, sobald das Fenster sie neu gezeichnet hat
+            Assert.True(Umgebung.warte(() => "DONE".Equals(eintrag.meineViewReihe.Cells[2].Value)));
             Assert.Equal("Free", eintrag.UploadartText);
             Assert.Equal(File.ReadAllBytes(pfad), aufDemServer(eintrag));
             Assert.Equal(eintrag.Downloadlink, eintrag.meineViewReihe.Cells[6].Value);
 
             form.uebernehmeStartParameter(new[] { eintrag.Downloadlink });
-            Assert.True(Umgebung.warte(() => form.downloadQueue[0].getStatus() == "DONE"));
+            Assert.True(Umgebung.warte(() => form.downloadQueue[0].getStatus() == "DONE" && Form1.holeDateiGroesse(Path.Combine(speicherort, "klein.bin")) == 5000));
             Assert.Equal(File.ReadAllBytes(pfad), File.ReadAllBytes(Path.Combine(speicherort, "klein.bin")));
             form.Close();
         }
