@@ -22,7 +22,7 @@ namespace CalreVo.Tests
             eingabe.Passwort = Umgebung.Passwort;
             form.uebernehmeLoginDaten(eingabe, "niemand");
 
-            Assert.True(Umgebung.warte(() => eintrag.getStatus() == "DONE" && Form1.holeDateiGroesse(Path.Combine(speicherort, "konto.bin")) == inhalt.Length));
+            Assert.True(Umgebung.warte(() => Umgebung.ganzGeladen(eintrag, Path.Combine(speicherort, "konto.bin"), inhalt.Length)));
             Assert.Equal(inhalt, File.ReadAllBytes(Path.Combine(speicherort, "konto.bin")));
             string konto = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CalreVo", "account.xml"));
             Assert.Contains("<login>kunde</login>", konto);

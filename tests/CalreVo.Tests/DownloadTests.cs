@@ -25,8 +25,7 @@ namespace CalreVo.Tests
 
             Assert.Equal(2, queue.getLength());
             Assert.True(queue[0].meineViewReihe.Selected && queue[1].meineViewReihe.Selected);
-            // DONE zählt die Bytes schon im Puffer; die Datei ist erst danach ganz geschrieben
-            Assert.True(Umgebung.warte(() => queue[1].getStatus() == "DONE" && Form1.holeDateiGroesse(Path.Combine(speicherort, "konto.bin")) == konto.Length));
+            Assert.True(Umgebung.warte(() => Umgebung.ganzGeladen(queue[1], Path.Combine(speicherort, "konto.bin"), konto.Length)));
             Assert.Equal("DONE", queue[0].getStatus());
             Assert.Equal(frei, File.ReadAllBytes(Path.Combine(speicherort, "frei.bin")));
             Assert.Equal(konto, File.ReadAllBytes(Path.Combine(speicherort, "konto.bin")));
@@ -61,7 +60,7 @@ namespace CalreVo.Tests
             Assert.Equal("PAUSE", eintrag.getStatus());
             eintrag.setUserstop(false);
             Assert.True(eintrag.starteDownloadMitCheck());
-            Assert.True(Umgebung.warte(() => eintrag.getStatus() == "DONE" && Form1.holeDateiGroesse(pfad) == inhalt.Length));
+            Assert.True(Umgebung.warte(() => Umgebung.ganzGeladen(eintrag, pfad, inhalt.Length)));
             Assert.Equal(inhalt, File.ReadAllBytes(pfad));
 
             form.downloadQueue.delEintrag(eintrag);
@@ -84,8 +83,8 @@ namespace CalreVo.Tests
             Anwendungsdaten.Instance.setEinstellungen("zeigemissinglocalfilewarnung", "2");
             Anwendungsdaten.Instance.speicherZustandInXMLDatei();
             form = Umgebung.starteProgramm();
-            Assert.True(Umgebung.warte(() => form.downloadQueue.getLength() == 1 && form.downloadQueue[0].getStatus() == "DONE"
-                && Form1.holeDateiGroesse(Path.Combine(speicherort, "weg.bin")) == inhalt.Length));
+            Assert.True(Umgebung.warte(() => form.downloadQueue.getLength() == 1
+                && Umgebung.ganzGeladen(form.downloadQueue[0], Path.Combine(speicherort, "weg.bin"), inhalt.Length)));
             Assert.Equal(inhalt, File.ReadAllBytes(Path.Combine(speicherort, "weg.bin")));
             form.Close();
 

@@ -56,7 +56,7 @@ namespace CalreVo.Tests
             // wie die Überwachung, wenn velsaria.com wieder antwortet
             queue.ThrottleSpeed = -1;
             Assert.True(Umgebung.warte(() => { queue.starteDownload(); return eintrag.getAktiv() || eintrag.getFertig(); }));
-            Assert.True(Umgebung.warte(() => eintrag.getStatus() == "DONE" && Form1.holeDateiGroesse(Path.Combine(speicherort, "netz.bin")) == inhalt.Length));
+            Assert.True(Umgebung.warte(() => Umgebung.ganzGeladen(eintrag, Path.Combine(speicherort, "netz.bin"), inhalt.Length)));
             Assert.Equal(inhalt, File.ReadAllBytes(Path.Combine(speicherort, "netz.bin")));
             form.Close();
         }

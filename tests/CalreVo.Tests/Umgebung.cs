@@ -99,6 +99,14 @@ namespace CalreVo.Tests
         }
 
         /// <summary>
+        /// DONE zählt die Bytes schon im Schreibpuffer; die Datei ist erst ganz geschrieben, wenn sie die volle Länge hat.
+        /// </summary>
+        public static bool ganzGeladen(DownloadQueueEintrag eintrag, string pfad, int laenge)
+        {
+            return eintrag.getStatus() == "DONE" && Form1.holeDateiGroesse(pfad) == laenge;
+        }
+
+        /// <summary>
         /// Wartet, bis die Bedingung gilt, und arbeitet derweil die Nachrichten des Fensters ab.
         /// </summary>
         public static bool warte(Func<bool> bedingung, int sekunden = 30)

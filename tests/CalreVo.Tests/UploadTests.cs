@@ -50,7 +50,7 @@ namespace CalreVo.Tests
             Assert.Equal(eintrag.Downloadlink, eintrag.meineViewReihe.Cells[6].Value);
 
             form.uebernehmeStartParameter(new[] { eintrag.Downloadlink });
-            Assert.True(Umgebung.warte(() => form.downloadQueue[0].getStatus() == "DONE" && Form1.holeDateiGroesse(Path.Combine(speicherort, "klein.bin")) == 5000));
+            Assert.True(Umgebung.warte(() => Umgebung.ganzGeladen(form.downloadQueue[0], Path.Combine(speicherort, "klein.bin"), 5000)));
             Assert.Equal(File.ReadAllBytes(pfad), File.ReadAllBytes(Path.Combine(speicherort, "klein.bin")));
             form.Close();
         }
