@@ -162,13 +162,13 @@ namespace CalreVo
                 {
                     // The resume position is the range start plus the bytes on disk. For example,
                     // start 1000 with 500 on disk gives 1500.
-                    int nextbyte = (int)(this.empfangeneBytes + this.HTTPRangeStart);
-                    // A range is only requested when something is already on disk and the position
-                    // lies before the range end.
-                    if (this.empfangeneBytes > 0 && nextbyte < this.HTTPRangeEnde)
+                    long nextbyte = this.empfangeneBytes + this.HTTPRangeStart;
+                    // A range is only requested when something is already on disk or the range
+                    // starts after the first byte, and the position lies before the range end.
+                    if ((this.empfangeneBytes > 0 || this.HTTPRangeStart > 0) && nextbyte < this.HTTPRangeEnde)
                     {
                         // HTTPRangeEnde lies one past the last byte; AddRange takes the last byte's position.
-                        request.AddRange(nextbyte, (int)this.HTTPRangeEnde - 1);
+                        request.AddRange(nextbyte, this.HTTPRangeEnde - 1);
                     }
 
                 }

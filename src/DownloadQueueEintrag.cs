@@ -103,6 +103,7 @@ namespace CalreVo
             }
             catch { }
             this[felder.localfilemissing] = false;
+            allDone.Reset();
             meinThread = new System.Threading.Thread(new System.Threading.ThreadStart(initDownload));
             meinThread.Start();
         }
@@ -215,7 +216,7 @@ namespace CalreVo
                         }
                     }
 
-                    if ("" == unm && "" == pwd)
+                    if ("" == unm || "" == pwd)
                     {
                         setAktiv(false);
                         setUserstop(true);
@@ -240,11 +241,11 @@ namespace CalreVo
                         long remainSize  = this.getDateigroesse() - localfilesize;
 	                    if (remainSize > localfilesize && remainSize > 0)
                         {
-                            myReq.AddRange((int)localfilesize, (int)(this.getDateigroesse() - 1));
+                            myReq.AddRange(localfilesize, this.getDateigroesse() - 1);
 	                    }
                         else
                         {
-                            myReq.AddRange((int)localfilesize);
+                            myReq.AddRange(localfilesize);
 	                    }
                     }
 
@@ -375,7 +376,7 @@ namespace CalreVo
                         if (gefunden)
                         {
                             string hinweis = myRequestState.response.Headers["Content-Disposition"].ToString();
-                            hinweis = nurDateiname(hinweis.Substring(hinweis.IndexOf("=") + 1));
+                            hinweis = nurDateiname(hinweis.Substring(hinweis.IndexOf("=") + 1).Split(';')[0].Trim().Trim('"'));
 
                             if (this.getDateiname() != hinweis && hinweis != "")
                             {
@@ -423,7 +424,10 @@ namespace CalreVo
                         meineQueue.meldeFehler(this, "Problem : Filename error");
    
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        meineQueue.meldeFehler(this, "Problem : " + e.Message);
+                    }
                 }
 
                 
@@ -473,7 +477,11 @@ namespace CalreVo
                 {
                     IAsyncResult asynchronousInputRead = responseStream.BeginRead(myRequestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), myRequestState);
                 }
-                catch { }
+                catch
+                {
+                    stopDownload(myRequestState);
+                    allDone.Set();
+                }
             }
             catch (System.Net.WebException e)
             {
@@ -489,6 +497,13 @@ namespace CalreVo
                     meineQueue.meldeFehler(this, fehlermeldung);
                 }
                 
+                allDone.Set();
+            }
+            catch
+            {
+                // e.g. the save folder can't be created: the download stops with a file error
+                stopDownload((RequestState)asynchronousResult.AsyncState);
+                ErrorFile = true;
                 allDone.Set();
             }
         }
@@ -585,7 +600,11 @@ namespace CalreVo
                         {
                             IAsyncResult asynchronousResult = responseStream.BeginRead(myRequestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), myRequestState);
                         }
-                        catch { }
+                        catch
+                        {
+                            stopDownload(myRequestState);
+                            allDone.Set();
+                        }
                         return;
                     }
                     stopDownload(myRequestState);
@@ -654,6 +673,7 @@ namespace CalreVo
             catch (System.Net.WebException )
             {
                 // Network error
+                stopDownload(myRequestState);
                 erkanntNetzwerkFehler();
             }
             catch

@@ -31,6 +31,11 @@ namespace CalreVo.Tests
                 new DownloadDatei(teil, link, 0, teilUndEnde[1]).holeDatei();
                 Assert.Equal(inhalt.Take(teilUndEnde[1]).ToArray(), File.ReadAllBytes(teil));
             }
+
+            // ein Bereich mitten in der Datei, noch nichts auf der Platte
+            string bereich = Path.Combine(speicherort, "bereich.bin");
+            new DownloadDatei(bereich, link, 30000, 60000).holeDatei();
+            Assert.Equal(inhalt.Skip(30000).Take(30000).ToArray(), File.ReadAllBytes(bereich));
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace CalreVo.Tests
@@ -50,6 +52,15 @@ namespace CalreVo.Tests
             // der letzte Lese-Callback schließt die Datei und gibt allDone frei
             Assert.True(eintrag.allDone.WaitOne(10000));
             Assert.Equal("PAUSE", eintrag.getStatus());
+
+            // weiter im selben Fenster: solange er läuft, startet ihn kein zweiter Aufruf noch einmal
+            eintrag.setUserstop(false);
+            Assert.True(Umgebung.warte(() => { eintrag.starteDownloadMitCheck(); return eintrag.getAktiv(); }));
+            Umgebung.warte(() => false, 1);
+            Assert.False(eintrag.starteDownloadMitCheck());
+            eintrag.setUserstop(true);
+            eintrag.stopDownload();
+            Assert.True(eintrag.allDone.WaitOne(10000));
             form.Close();
             long teil = Form1.holeDateiGroesse(pfad);
             Assert.InRange(teil, 50000, 399999);
@@ -110,7 +121,49 @@ namespace CalreVo.Tests
             Assert.Equal(2, queue.getLength());
             Assert.True(Umgebung.warte(() => queue[0].getStatus() == "NOT AVAILABLE"));
             Assert.Equal("ACCOUNT MISSING", queue[1].getStatus());
+
+            // ein Speicherort, der sich nicht anlegen lässt
+            string datei = Path.Combine(Umgebung.neuerOrdner(), "datei");
+            File.WriteAllText(datei, "");
+            Anwendungsdaten.Instance.setEinstellungen("defaultspeicherort", Path.Combine(datei, "unter"));
+            form.uebernehmeStartParameter(new[] { Umgebung.legeDateiAn("frei.bin", new byte[10], true) });
+            Assert.True(Umgebung.warte(() => queue[2].getStatus() == "FILE ERROR"));
+            Assert.False(queue[2].getAktiv());
             form.Close();
+        }
+
+        [Fact]
+        public void DateinameKommtAusContentDispositionMitAnfuehrungszeichen()
+        {
+            byte[] inhalt = Umgebung.zufallsBytes(1000);
+            string speicherort = Umgebung.richteProgrammEin(null, null);
+            Anwendungsdaten.Instance.speicherLoginDaten(Umgebung.Login, Umgebung.Passwort, true);
+            Anwendungsdaten.Instance.setEinstellungen("useproxy", "false");
+            // ein fremder Server, der den Namen in Anführungszeichen und danach einen weiteren Parameter sendet
+            TcpListener frei = new TcpListener(IPAddress.Loopback, 0);
+            frei.Start();
+            int port = ((IPEndPoint)frei.LocalEndpoint).Port;
+            frei.Stop();
+            HttpListener server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            server.BeginGetContext(delegate (IAsyncResult ergebnis)
+            {
+                HttpListenerResponse antwort = server.EndGetContext(ergebnis).Response;
+                antwort.ContentType = "application/octet-stream";
+                antwort.AddHeader("Content-Disposition", "attachment; filename=\"mit name.bin\"; size=1000");
+                antwort.ContentLength64 = inhalt.Length;
+                antwort.OutputStream.Write(inhalt, 0, inhalt.Length);
+                antwort.Close();
+            }, null);
+
+            DownloadQueue queue = new DownloadQueue("", null);
+            DownloadQueueEintrag eintrag = queue.addEintrag("http://127.0.0.1:" + port + "/datei", speicherort);
+            eintrag.starteDownload();
+
+            Assert.True(Umgebung.warte(() => Umgebung.ganzGeladen(eintrag, Path.Combine(speicherort, "mit name.bin"), inhalt.Length)));
+            Assert.Equal(inhalt, File.ReadAllBytes(Path.Combine(speicherort, "mit name.bin")));
+            server.Close();
         }
 
         [Fact]
