@@ -198,7 +198,7 @@ namespace CalreVo
         }
 
         /// <summary>
-        /// Defaults are used only when the file does not exist. Integer values work because saving
+        /// Defaults are used only when the file does not exist or can't be loaded. Integer values work because saving
         /// calls ToString on every value.
         /// </summary>
         private void initialisieren()
@@ -227,14 +227,15 @@ namespace CalreVo
                 return;
             }
             XmlDocument XmlDok = new XmlDocument();
-            // If loading fails, the document stays empty: nothing is read and no defaults are set.
+            // A file that can't be loaded is treated like a missing one: the defaults are set.
             try
             {
                 XmlDok.Load(dateiname);
             }
             catch
             {
-
+                this.initialisieren();
+                return;
             }
             XmlNodeList Intro;
 

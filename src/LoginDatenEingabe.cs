@@ -195,7 +195,7 @@ namespace CalreVo
                     System.Windows.Forms.MessageBox.Show(Properties.Resources.PasswortFehlt);
                     this.textBoxPasswort1.Focus();
                 }
-                else if (this.textBoxPasswort1.Text != this.textBoxPasswort2.Text)
+                else if (this.textBoxPasswort1.Text != this.textBoxPasswort2.Text.Trim())
                 {
                     System.Windows.Forms.MessageBox.Show(Properties.Resources.PasswordDifferent);
                     // Both fields are cleared on a mismatch so the user has to type the password

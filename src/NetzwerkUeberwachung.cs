@@ -102,6 +102,7 @@ namespace CalreVo
                     {
                         request.Timeout = 4000;
                         WebResponse wr = request.GetResponse();
+                        wr.Close();
                         // false reports that the network is back. The flag is cleared before the
                         // queues restart so they do not trip the old error state.
                         meinDelegate.Invoke(false);
@@ -126,10 +127,13 @@ namespace CalreVo
         /// </summary>
         public void stopUeberwachung()
         {
-            if (this.myTimer != null)
+            lock (this)
             {
-                this.myTimer.Dispose();
-                this.myTimer = null;
+                if (this.myTimer != null)
+                {
+                    this.myTimer.Dispose();
+                    this.myTimer = null;
+                }
             }
             gestartet = false;
         }

@@ -83,9 +83,8 @@ namespace CalreVo
                 {
                     result = "00:0" + timeInSeconds;
                 }
-                else if (timeInSeconds < 61)
+                else if (timeInSeconds < 60)
                 {
-                    // This branch covers 10 to 60 seconds, so 60 s shows as "00:60".
                     result = "00:" + timeInSeconds;
 
                 }
@@ -115,7 +114,7 @@ namespace CalreVo
         public abstract int getAktiveAnzahl();
 
         /// <summary>
-        /// Finds "&lt;!-- E#n --&gt;" markers and returns the digit of the last one. It returns -1
+        /// Finds "&lt;!-- E#n --&gt;" markers and returns the number of the last one. It returns -1
         /// when there is no match or the text has fewer than two characters.
         /// </summary>
         public int getHtmlErrorCode(string stringContent)
@@ -123,8 +122,8 @@ namespace CalreVo
             int errorCode = -1;
             if (stringContent.Length > 1)
             {
-                // Exactly one digit must sit between "E#" and the following whitespace.
-                string basepattern = "\\<!--\\sE#(?<zahl>[0-9])\\s--\\>";
+                // One or more digits sit between "E#" and the following whitespace.
+                string basepattern = "\\<!--\\sE#(?<zahl>[0-9]+)\\s--\\>";
                 Regex reg = new Regex(basepattern, ((RegexOptions)(RegexOptions.IgnoreCase)));
 
                 for (Match match = reg.Match(stringContent); match.Success; match = match.NextMatch()) {
@@ -138,11 +137,11 @@ namespace CalreVo
 
         public string getHtmlErrorCodeText(int zahl)
         {
-            // Values above 400 are treated as HTTP status codes: above 500 is a server error, 403
-            // is the traffic limit, and everything else up to 500 is a client error.
+            // Values above 400 are treated as HTTP status codes: 500 and above is a server error, 403
+            // is the traffic limit, and everything else below 500 is a client error.
             if (zahl > 400)
             {
-                if (zahl > 500)
+                if (zahl >= 500)
                 {
                     return "SERVER ERROR";
                 }

@@ -629,10 +629,12 @@ namespace CalreVo
 						port = proxyport;
 					} else {
 						header = "POST " + uploadurl + " HTTP/1.1\r\n";
+						header = header + "Host: " + servername + "\r\n";
 					}
 				}
 				catch {
 					header = "POST " + uploadurl + " HTTP/1.1\r\n";
+					header = header + "Host: " + servername + "\r\n";
 				}
 
 				header = header + "Content-Type: multipart/form-data; boundary=" + boundary + "\r\n";
@@ -939,6 +941,7 @@ namespace CalreVo
 
 					verbindungunterbrochen = false;
 					meineQueue.aktualisiereView(this);
+					retVal = true;
 				}
 				finally {
 					myTcpClient.Close();
@@ -952,11 +955,17 @@ namespace CalreVo
 			{
 				setzeNetzwerkfehler();
 			}
-			catch
+			catch (Exception e)
 			{
+				Status = 7;
+				Gesendetbytes = vorherGesendeteBytes;
+				Errormessage = e.Message;
+			}
+			finally {
+				myFileStream.Close();
 			}
 
-			return true;
+			return retVal;
 		}
 
 		private string generierePostData()

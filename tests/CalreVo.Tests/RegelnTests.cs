@@ -60,7 +60,7 @@ namespace CalreVo.Tests
         {
             Queue q = new DownloadQueue("", null);
             Assert.Equal("00:05", q.ermittelRemainingTime(100, 600, 100));
-            Assert.Equal("00:60", q.ermittelRemainingTime(10, 600, 0));
+            Assert.Equal("1:00", q.ermittelRemainingTime(10, 600, 0));
             Assert.Equal("1:40", q.ermittelRemainingTime(10000, 1000000, 0));
             Assert.Equal("120:05", q.ermittelRemainingTime(1, 7205, 0));
             Assert.Equal("00:00", q.ermittelRemainingTime(0, 7205, 0));
@@ -73,12 +73,14 @@ namespace CalreVo.Tests
             Assert.Equal(4, q.getHtmlErrorCode("<html><!-- E#1 --> <!-- E#4 --></html>"));
             Assert.Equal(-1, q.getHtmlErrorCode("<html>E#4</html>"));
             Assert.Equal(-1, q.getHtmlErrorCode("x"));
+            Assert.Equal(10, q.getHtmlErrorCode("<html><!-- E#10 --></html>"));
             Assert.Equal("ACCOUNT NOT FOUND", q.getHtmlErrorCodeText(1));
             Assert.Equal("NOT AVAILABLE", q.getHtmlErrorCodeText(4));
             Assert.Equal("", q.getHtmlErrorCodeText(3));
             Assert.Equal("TRAFFICLIMIT REACHED", q.getHtmlErrorCodeText(403));
             Assert.Equal("CLIENT ERROR", q.getHtmlErrorCodeText(404));
             Assert.Equal("SERVER ERROR", q.getHtmlErrorCodeText(503));
+            Assert.Equal("SERVER ERROR", q.getHtmlErrorCodeText(500));
         }
 
         [Fact]
