@@ -501,9 +501,10 @@ namespace CalreVo
             }
             catch
             {
-                // e.g. the save folder can't be created: the download stops with a file error
+                // e.g. the save folder can't be created: the download stops with a file error and is not started again
                 stopDownload((RequestState)asynchronousResult.AsyncState);
                 ErrorFile = true;
+                setUserstop(true);
                 allDone.Set();
             }
         }
@@ -719,6 +720,7 @@ namespace CalreVo
                 }
 
                 if (myRequestState.fileStream != null) myRequestState.fileStream.Close();
+                if (myRequestState.response != null) myRequestState.response.Close();
                 myRequestState.streamResponse.Close();
             }
             catch { }

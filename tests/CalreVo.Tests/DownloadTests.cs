@@ -129,6 +129,8 @@ namespace CalreVo.Tests
             form.uebernehmeStartParameter(new[] { Umgebung.legeDateiAn("frei.bin", new byte[10], true) });
             Assert.True(Umgebung.warte(() => queue[2].getStatus() == "FILE ERROR"));
             Assert.False(queue[2].getAktiv());
+            // gestoppt: die Queue startet ihn nicht gleich wieder
+            Assert.True(queue[2].getUserstop());
             form.Close();
         }
 

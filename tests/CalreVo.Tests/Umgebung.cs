@@ -67,6 +67,9 @@ namespace CalreVo.Tests
         /// </summary>
         public static string richteProgrammEin(string login, string passwort)
         {
+            // wie ein frischer Start: einen Netzwerkfehler, den der beim Schließen abgebrochene Thread eines
+            // früheren Fensters gemeldet hat, gibt es in diesem Programm nicht
+            Form1.NetzwerkFehler = false;
             string config = neuerOrdner();
             string speicherort = neuerOrdner();
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
