@@ -30,9 +30,6 @@ namespace CalreVo
             eventArgs.BringToForeground = true;
             String[] s = new String[eventArgs.CommandLine.Count];
             eventArgs.CommandLine.CopyTo(s, 0);
-            Object[] param = new Object[2];
-            param.SetValue(MainForm, 0);
-            param.SetValue(s, 1);
             if (MainForm == null)
                 return;
 
@@ -43,7 +40,7 @@ namespace CalreVo
                 // dieser delegate wird benötigt, aus diesem Thread eine Funktion im Main-Thread aufzurufen
                 // das passierte irgendwie in der Vater-Methode nicht automatisch
                 Form1.uebernehmeStartParameterDelegate myDelegate = new Form1.uebernehmeStartParameterDelegate(((Form1)MainForm).uebernehmeStartParameter);
-                myDelegate((string[])s);
+                myDelegate(s);
             }
             catch
             {

@@ -193,7 +193,7 @@ namespace CalreVo
                     rs.login = login;
 
                 // Start the asynchronous call for the response; the timer aborts it after DefaultTimeout.
-                IAsyncResult r = (IAsyncResult)request.BeginGetResponse(new AsyncCallback(RespCallback), rs);
+                IAsyncResult r = request.BeginGetResponse(new AsyncCallback(RespCallback), rs);
                 ThreadPool.RegisterWaitForSingleObject(r.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), request, DefaultTimeout, true);
 
                 // wait until the pipe is being filled

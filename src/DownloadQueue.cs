@@ -157,9 +157,6 @@ namespace CalreVo
             {
                 if (this[x].getAktiv())
                 {
-                    DownloadQueueEintrag eintrag = this[x];
-
-
                     anzahl++;
                 }
             }
@@ -210,7 +207,6 @@ namespace CalreVo
                         // is walked in order, so earlier entries get the free slots first.
                         if ((!this[x].getFertig()) && (!this[x].getAktiv()) && (zuStartendeDownloads > 0) && (!this[x].getUserstop()))
                         {
-                            DownloadQueueEintrag eintrag = this[x];
                             // Download starten
                             this[x].starteDownload();
 
@@ -497,8 +493,7 @@ namespace CalreVo
 
             this.noLinkCheck = false;
 
-            DownloadQueueEintrag[] downloadQueueEintraege = new DownloadQueueEintrag[addedEintraege.Count];
-            downloadQueueEintraege = (DownloadQueueEintrag[])addedEintraege.ToArray(typeof(DownloadQueueEintrag));
+            DownloadQueueEintrag[] downloadQueueEintraege = (DownloadQueueEintrag[])addedEintraege.ToArray(typeof(DownloadQueueEintrag));
 
 
             // All passed URLs are selected, including duplicates that were already in the queue.
@@ -608,8 +603,6 @@ namespace CalreVo
                     fertigeDownloads.Add(this[i]);
             }
 
-            DownloadQueueEintrag[] erg = new DownloadQueueEintrag[fertigeDownloads.Count];
-            // The erg array above is not used; the result comes from ToArray.
             return (DownloadQueueEintrag[])fertigeDownloads.ToArray(typeof(DownloadQueueEintrag));
         }
 
@@ -764,7 +757,7 @@ namespace CalreVo
 
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
-            settings.IndentChars = ("    ");
+            settings.IndentChars = "    ";
             // The file is written in ISO-8859-1, so characters outside that set cannot be kept as
             // they are.
             settings.Encoding = System.Text.Encoding.GetEncoding("iso-8859-1");

@@ -75,9 +75,6 @@ namespace CalreVo
                     string[] werte = (string[])newitems[linkLoeschen];
                     meineQueue.setzeEintragWerte(this, werte);
                 }
-                else
-                {
-                }
             }
 
            
@@ -270,7 +267,7 @@ namespace CalreVo
                     myRequestState.login = unm;
 
                 // Start the Asynchronous call for Response.
-                IAsyncResult r = (IAsyncResult)myReq.BeginGetResponse(new AsyncCallback(RespCallback), myRequestState);
+                IAsyncResult r = myReq.BeginGetResponse(new AsyncCallback(RespCallback), myRequestState);
                 ThreadPool.RegisterWaitForSingleObject(r.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), myReq, DefaultTimeout, true);
 
                 
@@ -381,8 +378,7 @@ namespace CalreVo
                             if (this.getDateiname() != hinweis && hinweis != "")
                             {
 
-                                string oldname = "";
-                                oldname = this.getSpeicherPfad();
+                                string oldname = this.getSpeicherPfad();
                                 this.setDateiname(hinweis);
                                 if (System.IO.File.Exists(oldname))
                                 {
@@ -415,8 +411,7 @@ namespace CalreVo
                             fs = new System.IO.FileStream(getSpeicherPfad(), System.IO.FileMode.Create);
                         }
                         myRequestState.fileStream = fs;
-                        System.IO.BufferedStream bufferStream = new System.IO.BufferedStream(fs);
-                        myRequestState.bufferStream = bufferStream;
+                        myRequestState.bufferStream = new System.IO.BufferedStream(fs);
                     }
                     catch (NotSupportedException )
                     {
@@ -475,7 +470,7 @@ namespace CalreVo
 
                 try
                 {
-                    IAsyncResult asynchronousInputRead = responseStream.BeginRead(myRequestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), myRequestState);
+                    responseStream.BeginRead(myRequestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), myRequestState);
                 }
                 catch
                 {
@@ -535,8 +530,7 @@ namespace CalreVo
                     }
                     else
                     {
-                        System.IO.BufferedStream fs = myRequestState.bufferStream;
-                        fs.Write(myRequestState.BufferRead, 0, read);
+                        myRequestState.bufferStream.Write(myRequestState.BufferRead, 0, read);
                         this[felder.aktbytes] = read + (long)this[felder.aktbytes];
                     }
 
@@ -599,7 +593,7 @@ namespace CalreVo
                         // weiterlesen
                         try
                         {
-                            IAsyncResult asynchronousResult = responseStream.BeginRead(myRequestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), myRequestState);
+                            responseStream.BeginRead(myRequestState.BufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallBack), myRequestState);
                         }
                         catch
                         {
@@ -869,8 +863,7 @@ namespace CalreVo
 
         public string getSpeicherPfad()
         {
-            string pfad = System.IO.Path.Combine(getSpeicherOrt(), getDateiname().Replace("%20", " "));
-            return pfad;
+            return System.IO.Path.Combine(getSpeicherOrt(), getDateiname().Replace("%20", " "));
         }
 
         public void setAktiv(bool wert)

@@ -124,7 +124,7 @@ namespace CalreVo
             {
                 // One or more digits sit between "E#" and the following whitespace.
                 string basepattern = "\\<!--\\sE#(?<zahl>[0-9]+)\\s--\\>";
-                Regex reg = new Regex(basepattern, ((RegexOptions)(RegexOptions.IgnoreCase)));
+                Regex reg = new Regex(basepattern, RegexOptions.IgnoreCase);
 
                 for (Match match = reg.Match(stringContent); match.Success; match = match.NextMatch()) {
                    errorCode = Form1.getIntValue(match.Groups["zahl"].Value);

@@ -212,7 +212,7 @@ namespace CalreVo
 
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
-                settings.IndentChars = ("    ");
+                settings.IndentChars = "    ";
                 settings.Encoding = System.Text.Encoding.GetEncoding("iso-8859-1");
                 XmlWriter writer = XmlWriter.Create(this.dateiname, settings);
                 writer.WriteStartDocument();

@@ -230,8 +230,6 @@ namespace CalreVo
 					bool blocklimitier = false;
 
 
-					int startzeit = Environment.TickCount;
-
 					byte[] arrBytesPostData = System.Text.Encoding.Default.GetBytes(postData);
 			  		while (arrBytesPostData.Length > offset)
 					{
@@ -470,8 +468,7 @@ namespace CalreVo
 
 			try {
 
-				int maxchunksize = 1024;
-				maxchunksize = 1024000;
+				int maxchunksize = 1024000;
 
 				bool chunkupload;
 				long chunksize;
@@ -619,11 +616,6 @@ namespace CalreVo
 						
 
 						// Proxy Authentication not working
-						string proxyuser = variablen.getEinstellungen("proxyusername");
-						string authinfo;
-						if (proxyuser != "") {
-							authinfo = proxyuser + ":" + variablen.getEinstellungen("proxypasswort");
-						}
 
 						servername = proxyserver;
 						port = proxyport;
@@ -646,7 +638,7 @@ namespace CalreVo
 
 				// erstelle den byte array mit den zu sendenden bytes vom file bzw. chunkupload
 				byte[] chunkbuffer = new byte[chunksize];
-				int filereadcount = myFileStream.Read(chunkbuffer, 0, chunkbuffer.Length);
+				myFileStream.Read(chunkbuffer, 0, chunkbuffer.Length);
 
 				verbindungunterbrochen = true;
 
@@ -656,16 +648,14 @@ namespace CalreVo
 
 					NetworkStream myNetworkStream = myTcpClient.GetStream();
 
-					byte[] b = new byte[header.ToCharArray().Length];
-					b = System.Text.Encoding.ASCII.GetBytes(header.ToCharArray());
+					byte[] b = System.Text.Encoding.ASCII.GetBytes(header);
 
 					myNetworkStream.Write(b, 0, b.Length);
 
 					// senden des requestbody - kann durch den einfluss von der maxupload geschwindigkeit
 					// bzw hausgemachter geschwindigkeit nicht in einem rutsch gehen
 
-					b = new byte[sb.Length];
-					b = System.Text.Encoding.ASCII.GetBytes(sb.ToString().ToCharArray());
+					b = System.Text.Encoding.ASCII.GetBytes(sb.ToString());
 
 					myNetworkStream.Write(b, 0, b.Length);
 
@@ -754,8 +744,7 @@ namespace CalreVo
 
 
 
-					b = new byte[tail.ToCharArray().Length];
-					b = System.Text.Encoding.ASCII.GetBytes(tail.ToCharArray());
+					b = System.Text.Encoding.ASCII.GetBytes(tail);
 					myNetworkStream.Write(b, 0, b.Length);
 				
 
@@ -847,7 +836,7 @@ namespace CalreVo
 						if (m.Success) {
 							if ( 2 == Uploadart) {
 								if ( Login != "" && Passwort != "") {
-									if ( "0" == m.Groups["zahl"].Value.ToString()  ) {
+									if ( "0" == m.Groups["zahl"].Value  ) {
 										Uploadart = 0;
 									}
 								}
@@ -1000,8 +989,7 @@ namespace CalreVo
 
 			if (Gesendetbytes > 0) resume = true;
 
-			int maxchunksize = 1024;
-			maxchunksize = 1024000;
+			int maxchunksize = 1024000;
 
 			if ( Filesize > maxchunksize ) {
 				chunkupload = true;
@@ -1020,7 +1008,7 @@ namespace CalreVo
 
 			// erstelle den byte array mit den zu sendenden bytes vom file bzw. chunkupload
 			byte[] chunkbuffer = new byte[chunksize];
-			int filereadcount = filestream.Read(chunkbuffer, 0, chunkbuffer.Length);
+			filestream.Read(chunkbuffer, 0, chunkbuffer.Length);
 			filestream.Close();
 
 			chunkbuffermd5 = berechneMD5(chunkbuffer);
@@ -1438,9 +1426,7 @@ namespace CalreVo
 				return 0;
 			
 			long sended = Gesendetbytes;
-			long procentl;
-			
-			procentl = sended * 100 / retVal;
+			long procentl = sended * 100 / retVal;
 			if (procentl > 100) procentl = 100;
 			
 			return (int)procentl;
@@ -1537,8 +1523,7 @@ namespace CalreVo
 
 		        String securemd5 = berechneMD5(System.Text.Encoding.Default.GetBytes(k)).ToLower();
 
-		        string xx = "http://velsaria.com/files/" + fileid + "/t" + t + "-" + securemd5 + "/" + filename;
-				return xx;
+		        return "http://velsaria.com/files/" + fileid + "/t" + t + "-" + securemd5 + "/" + filename;
 			}
 		}
 
@@ -1592,7 +1577,7 @@ namespace CalreVo
 				myHttpWebRequest.Timeout = 4000;
 				WebResponse myWebResponse = myHttpWebRequest.GetResponse();
 				StreamReader myStreamReader = new StreamReader(myWebResponse.GetResponseStream());
-				string ret = myStreamReader.ReadToEnd().Trim();
+				myStreamReader.ReadToEnd();
 
 				myStreamReader.Close();
 			}
