@@ -237,12 +237,12 @@ namespace CalreVo
                 this.initialisieren();
                 return;
             }
-            XmlNodeList Intro;
+            XmlNodeList abschnitte;
 
             // The qualified name "rs:..." matches because the writers declare the prefix rs on the
             // root, and child elements in the same namespace get that prefix.
-            Intro = XmlDok.GetElementsByTagName("rs:logindaten");
-            foreach (XmlNode node in Intro)
+            abschnitte = XmlDok.GetElementsByTagName("rs:logindaten");
+            foreach (XmlNode node in abschnitte)
             {
                 Hashtable wert = new Hashtable();
                 foreach (XmlNode knoten in node.ChildNodes)
@@ -256,8 +256,8 @@ namespace CalreVo
                 logindaten[login] = wert;
             }
 
-            Intro = XmlDok.GetElementsByTagName("rs:einstellungen");
-            foreach (XmlNode node in Intro)
+            abschnitte = XmlDok.GetElementsByTagName("rs:einstellungen");
+            foreach (XmlNode node in abschnitte)
             {
                 foreach (XmlNode knoten in node.ChildNodes)
                 {

@@ -66,13 +66,13 @@ namespace CalreVo
 
 
             // Hotfix für Datei 400 bei Documentup ?
-            string linkLoeschen = getURL();
-            Hashtable newitems = DownloadQueue.pruefeLink(linkLoeschen);
+            string link = getURL();
+            Hashtable newitems = DownloadQueue.pruefeLink(link);
             if (newitems.Count == 1)
             {
-                if (newitems.ContainsKey(linkLoeschen))
+                if (newitems.ContainsKey(link))
                 {
-                    string[] werte = (string[])newitems[linkLoeschen];
+                    string[] werte = (string[])newitems[link];
                     meineQueue.setzeEintragWerte(this, werte);
                 }
             }
@@ -177,7 +177,7 @@ namespace CalreVo
                 if (FileStatus < 2)
                 {
                     Hashtable logindaten = meinedaten.getLoginDaten();
-                    bool geklappt = false;
+                    bool aktiv = false;
 
                     // als Kunde den jeweiligen aktiven Account holen
                     foreach (DictionaryEntry p in logindaten)
@@ -188,13 +188,13 @@ namespace CalreVo
                         pwd = "";
                         try
                         {
-                            geklappt = bool.Parse(info["aktiv"].ToString());
+                            aktiv = bool.Parse(info["aktiv"].ToString());
                         }
                         catch
                         {
-                            geklappt = false;
+                            aktiv = false;
                         }
-                        if (!geklappt) continue;
+                        if (!aktiv) continue;
                         if (info.ContainsKey("statustext"))
                         {
                             // Account hat eine Störung
@@ -608,7 +608,7 @@ namespace CalreVo
                 {
                     if (myRequestState.responseIsHTML)
                     {
-                        string filenrumber2 = "";
+                        string neueUrl = "";
 
 
                         this[felder.htmlerrorcode] = meineQueue.getHtmlErrorCode(myRequestState.requestData.ToString());
@@ -617,10 +617,10 @@ namespace CalreVo
 
 
                         
-                        if (filenrumber2 != "")
+                        if (neueUrl != "")
                         {
                             // erstmal die url setze
-                            setURL(filenrumber2);
+                            setURL(neueUrl);
                             // Direkt download starten
                             starteDownload();
                         }

@@ -223,11 +223,11 @@ namespace CalreVo
 				using (Stream requestStream = myHttpWebRequest.GetRequestStream())
 				 {
 					int offset = 0;
-					int writehappen = 0;
+					int zuSchreiben = 0;
 					int stdblock = 512;
 
 
-					bool blocklimitier = false;
+					bool gedrosselt = false;
 
 
 					byte[] arrBytesPostData = System.Text.Encoding.Default.GetBytes(postData);
@@ -239,35 +239,35 @@ namespace CalreVo
 							return false;
 						}
 
-						blocklimitier = false;
+						gedrosselt = false;
 						long maxSpeed = meineQueue.holeMaxSpeed();
 						if (maxSpeed < 0) {
-							writehappen = stdblock;
+							zuSchreiben = stdblock;
 						}
 						else if (0 == maxSpeed) {
-							writehappen = 0;
+							zuSchreiben = 0;
 						}
 						else {
-							blocklimitier = true;
+							gedrosselt = true;
 
 							if (maxSpeed > stdblock)
-								writehappen = stdblock;
+								zuSchreiben = stdblock;
 							else
-								writehappen = (int)maxSpeed;
+								zuSchreiben = (int)maxSpeed;
 						}
 
-						if (writehappen > arrBytesPostData.Length - offset)
-							writehappen = arrBytesPostData.Length - offset;
+						if (zuSchreiben > arrBytesPostData.Length - offset)
+							zuSchreiben = arrBytesPostData.Length - offset;
 
-						requestStream.Write(arrBytesPostData, offset, writehappen);
-						offset += writehappen;
-						Gesendetbytes += writehappen;
+						requestStream.Write(arrBytesPostData, offset, zuSchreiben);
+						offset += zuSchreiben;
+						Gesendetbytes += zuSchreiben;
 
 
-						int aktuelle_tie_divi_seconds = Environment.TickCount / 1000; 
+						int aktuelleSekunde = Environment.TickCount / 1000; 
 
-						if (speedprosekunde.ContainsKey(aktuelle_tie_divi_seconds)) {
-							speedprosekunde[aktuelle_tie_divi_seconds] = (int)speedprosekunde[aktuelle_tie_divi_seconds] + writehappen;
+						if (speedprosekunde.ContainsKey(aktuelleSekunde)) {
+							speedprosekunde[aktuelleSekunde] = (int)speedprosekunde[aktuelleSekunde] + zuSchreiben;
 						}
 						else
 						{
@@ -288,12 +288,12 @@ namespace CalreVo
 
 							// anderung zur aktuellen sekunde
 							speedprosekunde.Clear();
-							speedprosekunde[aktuelle_tie_divi_seconds] = writehappen;
+							speedprosekunde[aktuelleSekunde] = zuSchreiben;
 						}
 
 
 						// wenn limitiert wird stumpf eine sekunde gewartet
-						if (blocklimitier && maxSpeed <= (int)speedprosekunde[aktuelle_tie_divi_seconds])
+						if (gedrosselt && maxSpeed <= (int)speedprosekunde[aktuelleSekunde])
 						{
 							Thread.Sleep(1000);
 						}
@@ -662,10 +662,10 @@ namespace CalreVo
 
 					int stdblock = 512;
 
-					int writehappen = stdblock;
+					int zuSchreiben = stdblock;
 					int offset = 0;
 
-					bool blocklimitier = false;
+					bool gedrosselt = false;
 
 
 					zeitmesser = Environment.TickCount; 
@@ -678,36 +678,36 @@ namespace CalreVo
 							return retVal;
 						}
 
-						blocklimitier = false;
+						gedrosselt = false;
 						long maxSpeed = meineQueue.holeMaxSpeed();
 
 						if (maxSpeed < 0) {
-							writehappen = stdblock;
+							zuSchreiben = stdblock;
 						}
 						else if (0 == maxSpeed) {
-							writehappen = 0;
+							zuSchreiben = 0;
 						}
 						else {
-							blocklimitier = true;
+							gedrosselt = true;
 
 							if (maxSpeed > stdblock)
-								writehappen = stdblock;
+								zuSchreiben = stdblock;
 							else
-								writehappen = (int)maxSpeed;
+								zuSchreiben = (int)maxSpeed;
 						}
 
-						if (writehappen > chunkbuffer.Length - offset)
-							writehappen = chunkbuffer.Length - offset;
+						if (zuSchreiben > chunkbuffer.Length - offset)
+							zuSchreiben = chunkbuffer.Length - offset;
 
-						myNetworkStream.Write(chunkbuffer, offset, writehappen);
-						offset += writehappen;
-						Gesendetbytes += writehappen;
+						myNetworkStream.Write(chunkbuffer, offset, zuSchreiben);
+						offset += zuSchreiben;
+						Gesendetbytes += zuSchreiben;
 
 
-						int aktuelle_tie_divi_seconds = Environment.TickCount / 1000; 
+						int aktuelleSekunde = Environment.TickCount / 1000; 
 
-						if (speedprosekunde.ContainsKey(aktuelle_tie_divi_seconds)) {
-							speedprosekunde[aktuelle_tie_divi_seconds] = (int)speedprosekunde[aktuelle_tie_divi_seconds] + writehappen;
+						if (speedprosekunde.ContainsKey(aktuelleSekunde)) {
+							speedprosekunde[aktuelleSekunde] = (int)speedprosekunde[aktuelleSekunde] + zuSchreiben;
 						}
 						else
 						{
@@ -728,12 +728,12 @@ namespace CalreVo
 
 							// anderung zur aktuellen sekunde
 							speedprosekunde.Clear();
-							speedprosekunde[aktuelle_tie_divi_seconds] = writehappen;
+							speedprosekunde[aktuelleSekunde] = zuSchreiben;
 						}
 
 
 						// wenn limitiert wird stumpf eine sekunde gewartet
-						if (blocklimitier && maxSpeed <= (int)speedprosekunde[aktuelle_tie_divi_seconds])
+						if (gedrosselt && maxSpeed <= (int)speedprosekunde[aktuelleSekunde])
 						{
 							Thread.Sleep(1000);
 						}
@@ -1421,15 +1421,15 @@ namespace CalreVo
 		public int getProgress()
 		{
 
-			long retVal = Filesize;
-			if (retVal < 1)
+			long groesse = Filesize;
+			if (groesse < 1)
 				return 0;
 			
-			long sended = Gesendetbytes;
-			long procentl = sended * 100 / retVal;
-			if (procentl > 100) procentl = 100;
+			long bytes = Gesendetbytes;
+			long prozent = bytes * 100 / groesse;
+			if (prozent > 100) prozent = 100;
 			
-			return (int)procentl;
+			return (int)prozent;
 		}
 
 		/// <summary>
@@ -1516,10 +1516,10 @@ namespace CalreVo
 				string cosid = Login;
 		        string fileid = Fileid.ToString();
 		        string filename = DateinameOhnePfad;
-		        string cd = getKillCode();
+		        string killcode = getKillCode();
 		        TimeSpan span = DateTime.UtcNow - new DateTime(1970, 1, 1);
 		        long t = (long)span.TotalSeconds + contime;
-		        string k = cosid + "," + fileid + "," + cd + "," + t;
+		        string k = cosid + "," + fileid + "," + killcode + "," + t;
 
 		        String securemd5 = berechneMD5(System.Text.Encoding.Default.GetBytes(k)).ToLower();
 
