@@ -8,7 +8,7 @@ using Xunit;
 namespace CalreVo.Tests
 {
     /// <summary>
-    /// Die Download-Jobs gegen die Attrappe, durch das Hauptfenster, wie es die Queue verbindet.
+    /// Die Downloads gegen die Attrappe, durch das Hauptfenster, wie es die Queue verbindet.
     /// </summary>
     public class DownloadTests
     {

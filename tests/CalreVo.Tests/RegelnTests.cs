@@ -8,7 +8,7 @@ using Xunit;
 namespace CalreVo.Tests
 {
     /// <summary>
-    /// Die Regeln, auf denen die Jobs stehen: Einstellungen und Account, Queue, Linkprüfung.
+    /// Die Regeln, auf denen Downloads und Uploads stehen: Einstellungen und Account, Queue, Linkprüfung.
     /// </summary>
     public class RegelnTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace CalreVo.Tests
 {
     /// <summary>
-    /// Die Upload-Jobs gegen die Attrappe, durch das Hauptfenster und seine Uploadqueue.
+    /// Die Uploads gegen die Attrappe, durch das Hauptfenster und seine Uploadqueue.
     /// </summary>
     public class UploadTests
     {
